@@ -32,7 +32,7 @@ namespace BMS_IAP
 
         private int TXLength = 0;
         private UInt16 PendingRXLength = 0;
-        private UInt16 ReceiveDelay = 0;
+        private volatile UInt16 ReceiveDelay = 0;
         private Boolean UpgradeOngoing = false;
         private Boolean ReceiveOK = false;
         private Boolean PortSet = false;
@@ -571,9 +571,9 @@ namespace BMS_IAP
         {
             if (FileSelect && PortSet)
             {
-                StartUpgrade();
                 UpgradeStage = UPGRADE_BOOTCHECK;
                 UpgradeOngoing = true;
+                StartUpgrade();
                 btnStartUpgrade.IsEnabled = false;
                 btnConnect.IsEnabled = false;
                 btnUpgradeFile.IsEnabled = false;
