@@ -25,7 +25,7 @@ namespace BMS_IAP
 
         private string UpgradeFilePath = "";
 
-        private byte UpgradeStage = 0;
+        private byte UpgradeStage = UPGRADE_BOOTCHECK;
 
         private byte[] receivebuffer = new byte[500];
         private byte[] writebuffer = new byte[1100];
@@ -71,7 +71,7 @@ namespace BMS_IAP
         }
         private void DataInit()
         {
-            UpgradeStage = 0;
+            UpgradeStage = UPGRADE_BOOTCHECK;
             UpgradeFilePath = "";
 
             UpgradeOngoing = false;
@@ -587,7 +587,7 @@ namespace BMS_IAP
 
         private void btnAbortUpgrade_Click(object sender, EventArgs e)
         {
-            UpgradeStage = 0;
+            UpgradeStage = UPGRADE_BOOTCHECK;
 
             UpgradeOngoing = false;
             ReceiveOK = false;
@@ -614,7 +614,7 @@ namespace BMS_IAP
         private void Upgrade_Fail(byte errorcode)
         {
             ErrCode = errorcode;
-            UpgradeStage = 0;
+            UpgradeStage = UPGRADE_BOOTCHECK;
             UpgradeOngoing = false;
             ReceiveOK = false;
             UpgradeStatus = 0;
@@ -636,7 +636,7 @@ namespace BMS_IAP
         }
         private void Upgrade_Finished()
         {
-            UpgradeStage = 0;
+            UpgradeStage = UPGRADE_BOOTCHECK;
             UpgradeOngoing = false;
             ReceiveOK = false;
             UpgradeStatus = 0;
