@@ -544,7 +544,6 @@ namespace BMS_IAP
                 filepath = openFileDialog1.FileName;
                 FileStream fileStream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
                 string upgradePath = System.IO.Path.GetFileName(filepath);
-                long Size = fileStream.Length;
                 for (; index < 3; index++)
                 {
                     if (FileFormat[index] != (byte)upgradePath.ToCharArray()[index])
