@@ -37,7 +37,7 @@ namespace BMS_IAP
         private Boolean ReceiveOK = false;
         private Boolean PortSet = false;
         private Boolean FileSelect = false;
-        private Boolean ResponsdPending = false;
+        private Boolean ResponsePending = false;
         private int UpgradeStatus = 0;
         private int BMSStage = 0;
         private int RetryCnt = 0;
@@ -46,7 +46,7 @@ namespace BMS_IAP
         private const byte UPGRADE_BOOTCHECK = 0;
         private const byte UPGRADE_HEADPACKAGE = 1;
         private const byte UPGRADE_DATAPACKAGE = 2;
-        private const byte UPGRADE_ENFCOMMAND = 3;
+        private const byte UPGRADE_ENDCOMMAND = 3;
         private const byte UPGRADE_ENDPACKAGE = 4;
 
         private const byte SOH = 0x01;  /* start of 128-byte data packet */
@@ -79,7 +79,7 @@ namespace BMS_IAP
             PortSet = false;
             FileSelect = false;
             UpgradeStatus = 0;
-            ResponsdPending = false;
+            ResponsePending = false;
             BMSStage = 0;
             RetryCnt = 0;
             ProgressBarValue = 0;
@@ -159,7 +159,7 @@ namespace BMS_IAP
             {
                 return;
             }
-            else if (ResponsdPending)
+            else if (ResponsePending)
             {
                 objComPort.Read(receivebuffer, 0, rxdCount);//接收正确接受到的数据          
                 ReceiveOK = true;
@@ -190,7 +190,7 @@ namespace BMS_IAP
                         ComWrite();
                         ReceiveDelay = 50;
                         BMSStage++;
-                        ResponsdPending = false;
+                        ResponsePending = false;
                         ReceiveOK = true;
                     }
                     else if (1 == BMSStage)
@@ -200,7 +200,7 @@ namespace BMS_IAP
                         ComWrite();
                         ReceiveDelay = 50;
                         BMSStage++;
-                        ResponsdPending = false;
+                        ResponsePending = false;
                         ReceiveOK = true;
                     }
                     else if (2 == BMSStage)
@@ -208,7 +208,7 @@ namespace BMS_IAP
                         BMSStage++;
                         ReceiveDelay = 50;
                         PendingRXLength = 1;
-                        ResponsdPending = true;
+                        ResponsePending = true;
                         ReceiveOK = true;
                     }
                     else
@@ -219,7 +219,7 @@ namespace BMS_IAP
                         ComWrite();
                         BMSStage = 0;
                         ReceiveDelay = 40;
-                        ResponsdPending = false;
+                        ResponsePending = false;
                         ReceiveOK = true;
                     }
                     if (RetryCnt >= 5)
@@ -232,7 +232,7 @@ namespace BMS_IAP
                     HeadPackage(fileStream);
                     ReceiveDelay = 30;
                     PendingRXLength = 1;
-                    ResponsdPending = true;
+                    ResponsePending = true;
                     break;
 
                 case UPGRADE_DATAPACKAGE:
@@ -241,19 +241,19 @@ namespace BMS_IAP
                     {
                         ReceiveDelay = 40;
                         PendingRXLength = 1;
-                        ResponsdPending = true;
+                        ResponsePending = true;
                     }
                     else if (2 == UpgradeStatus)
                     {
                         ReceiveDelay = 40;
                         PendingRXLength = 1;
-                        ResponsdPending = true;
+                        ResponsePending = true;
                     }
                     else if (3 == UpgradeStatus)
                     {
                         ReceiveDelay = 1;
                         PendingRXLength = 0;
-                        ResponsdPending = false;
+                        ResponsePending = false;
                         ReceiveOK = true;
                     }
                     else
@@ -262,20 +262,20 @@ namespace BMS_IAP
                     }
                     break;
 
-                case UPGRADE_ENFCOMMAND:
+                case UPGRADE_ENDCOMMAND:
                     writebuffer[0] = EOT;
                     TXLength = 1;
                     ComWrite();
                     ReceiveDelay = 5;
                     PendingRXLength = 1;
-                    ResponsdPending = true;
+                    ResponsePending = true;
                     break;
 
                 case UPGRADE_ENDPACKAGE:
                     EndPackage();
                     ReceiveDelay = 30;
                     PendingRXLength = 1;
-                    ResponsdPending = true;
+                    ResponsePending = true;
                     break;
 
                 default:
@@ -330,7 +330,7 @@ namespace BMS_IAP
                     {
                         if ((ACK == receivebuffer[0]) || (C == receivebuffer[0]))	//ack--continue packet confirm，C--first packet file confirm
                         {
-                            UpgradeStage = UPGRADE_ENFCOMMAND;
+                            UpgradeStage = UPGRADE_ENDCOMMAND;
                             ProgressBarValue = 99;
                         }
                         else
@@ -340,7 +340,7 @@ namespace BMS_IAP
                     }
                     else if (3 == UpgradeStatus)
                     {
-                        UpgradeStage = UPGRADE_ENFCOMMAND;
+                        UpgradeStage = UPGRADE_ENDCOMMAND;
                         ProgressBarValue = 99;
                     }
                     else
@@ -348,7 +348,7 @@ namespace BMS_IAP
                         Upgrade_Fail(7);
                     }
                     break;
-                case UPGRADE_ENFCOMMAND:
+                case UPGRADE_ENDCOMMAND:
                     if (ACK == receivebuffer[0])
                     {
                         UpgradeStage = UPGRADE_ENDPACKAGE;
@@ -594,7 +594,7 @@ namespace BMS_IAP
             BMSStage = 0;
             RetryCnt = 0;
             ProgressBarValue = 0;
-            ResponsdPending = false;
+            ResponsePending = false;
 
             Action UI = new Action(() =>
             {
@@ -620,7 +620,7 @@ namespace BMS_IAP
             BMSStage = 0;
             RetryCnt = 0;
             ProgressBarValue = 0;
-            ResponsdPending = false;
+            ResponsePending = false;
 
             Action UI = new Action(() =>
             {
@@ -642,7 +642,7 @@ namespace BMS_IAP
             BMSStage = 0;
             RetryCnt = 0;
             ProgressBarValue = 0;
-            ResponsdPending = false;
+            ResponsePending = false;
             Action UI = new Action(() =>
             {
 
